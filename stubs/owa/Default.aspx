@@ -1,0 +1,11 @@
+<%@ Page Language="C#" %>
+<%-- Stand-in for Outlook on the web: a placeholder page that shows who is signed in. --%>
+<!DOCTYPE html>
+<html>
+<head><title>Outlook on the web (stand-in)</title></head>
+<body>
+  <h1>Outlook on the web (stand-in)</h1>
+  <p>Signed in as: <%= HttpUtility.HtmlEncode(User.Identity.IsAuthenticated ? User.Identity.Name : "(anonymous)") %></p>
+  <p><a href="/owa/logoff.owa">Sign out</a></p>
+</body>
+</html>
