@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -52,7 +50,7 @@ namespace AlvoNex.Tests
         public async Task TheLogHoldsTheModulesMessages()
         {
             await Site.Challenge("CORP\\alice");
-            var log = string.Join("\n", Directory.GetFiles(Path.Combine(Site.Root, ".run", "eventlog", "AlvoNex"), "*.log").Select(File.ReadAllText));
+            var log = Site.Log();
 
             Assert.Contains("Source: AlvoNex OWA Connector", log);
             Assert.Contains("Loaded challenge users list", log);

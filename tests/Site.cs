@@ -60,6 +60,12 @@ namespace AlvoNex.Tests
             return location != null && location.StartsWith("/owa/alvonex?session=") ? "https://localhost:8443" + location : null;
         }
 
+        /// <summary>The module's event log, as Mono writes it under MONO_EVENTLOG_TYPE.</summary>
+        public static string Log()
+        {
+            return string.Join("\n", Directory.GetFiles(Path.Combine(Root, ".run", "eventlog", "AlvoNex"), "*.log").Select(File.ReadAllText));
+        }
+
         public static string Match(string text, string pattern)
         {
             var match = Regex.Match(text, pattern);
