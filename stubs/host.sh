@@ -25,7 +25,9 @@ start() {
   mkdir -p "$run/tmp" "$root/stubs/owa/bin"
   cp "$bin/AlvoNex.dll" "$bin/Newtonsoft.Json.dll" "$root/stubs/owa/bin/"
   if [ ! -f "$run/localhost.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+    # A subject of its own for each certificate, so Mono's trust store never finds an older one instead.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/O=AlvoNex host stand-in $(date +%s%N)/CN=localhost" \
+      -addext subjectAltName=DNS:localhost \
       -keyout "$run/localhost.key" -out "$run/localhost.crt" 2>/dev/null
     cert-sync --user "$run/localhost.crt" > /dev/null
   fi
