@@ -27,6 +27,7 @@ namespace AlvoNex.Tests
                 ("CORP\\carol", "/"),
                 (null, "/"),
                 ("CORP\\alice", "/auth/logon.aspx"),
+                ("CORP\\alice", "/favicon.ico"),
                 ("CORP\\sm_0123456789abcdef0", "/") })
             {
                 var response = await Site.Get(Site.Owa + page, user);
