@@ -39,7 +39,8 @@ start() {
   sed "s|@RUN@|$run|g" "$root/stubs/nginx.conf" > "$run/nginx.conf"
   nginx -e "$run/nginx-error.log" -p "$run" -c "$run/nginx.conf"
   for _ in $(seq 60); do
-    curl -sfk -o /dev/null https://localhost:8443/owa/ && return 0
+    [ "$(curl -sk -o /dev/null -w '%{http_code}' https://localhost:8444/)" = 404 ] &&
+      curl -sfk -o /dev/null https://localhost:8443/owa/ && return 0
     sleep 1
   done
   echo "the site did not start; see $run" >&2
