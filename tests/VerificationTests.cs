@@ -15,19 +15,20 @@ namespace AlvoNex.Tests
             return new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("AlvoNexResponseToken", responseToken) });
         }
 
-        private static async Task<string> RequestToken(string user, string verificationUrl)
+        private const string RequestTokenPattern = "var requestToken = '([^']+)'";
+
+        private static async Task<string> Page(string user, string verificationUrl)
         {
-            var page = await (await Site.Get(verificationUrl, user)).Content.ReadAsStringAsync();
-            return Site.Match(page, "var requestToken = '([^']+)'");
+            return await (await Site.Get(verificationUrl, user)).Content.ReadAsStringAsync();
         }
 
         [Fact]
         public async Task ApprovedUserGetsASessionAndPasses()
         {
             var verificationUrl = await Site.Challenge("CORP\\alice", "/Default.aspx?folder=inbox");
-            var page = await (await Site.Get(verificationUrl, "CORP\\alice")).Content.ReadAsStringAsync();
+            var page = await Page("CORP\\alice", verificationUrl);
             Assert.Contains($"var frameUrl = 'https://{Site.ApiHost}/iframe/u/{Site.Service["applicationId"]}?", page);
-            var responseToken = await Site.Approve(Site.Match(page, "var requestToken = '([^']+)'"));
+            var responseToken = await Site.Approve(Site.Match(page, RequestTokenPattern));
 
             var reply = await Site.Send(HttpMethod.Post, verificationUrl, "CORP\\alice", content: Reply(responseToken));
             var cookie = Site.SessionCookie(reply);
@@ -48,7 +49,7 @@ namespace AlvoNex.Tests
         {
             var verificationUrl = await Site.Challenge("CORP\\alice");
             var otherChallenge = await Site.Challenge("CORP\\alice");
-            var otherNonceToken = await Site.Approve(await RequestToken("CORP\\alice", otherChallenge));
+            var otherNonceToken = await Site.Approve(Site.Match(await Page("CORP\\alice", otherChallenge), RequestTokenPattern));
 
             foreach (var content in new HttpContent[] { Reply(otherNonceToken), Reply("garbage"), new FormUrlEncodedContent(new KeyValuePair<string, string>[0]) })
             {

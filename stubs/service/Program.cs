@@ -40,6 +40,8 @@ namespace AlvoNexService
         private const string RegistryRoot = @"HKEY_LOCAL_MACHINE\SOFTWARE\Lannomex\AlvoNex OWA Connector";
 
         private static ServiceData data;
+        private static RequestTokenGenerator requestTokens;
+        private static ResponseTokenGenerator responseTokens;
         private static readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
 
         static void Main(string[] args)
@@ -51,6 +53,8 @@ namespace AlvoNexService
                 return;
             }
 
+            requestTokens = new RequestTokenGenerator(Encoding.UTF8.GetBytes(data.ApiKey));
+            responseTokens = new ResponseTokenGenerator(Encoding.UTF8.GetBytes(data.ApiKey));
             var listener = new HttpListener();
             listener.Prefixes.Add(args[2]);
             listener.Start();
@@ -130,8 +134,7 @@ namespace AlvoNexService
             RequestToken requestToken;
             try
             {
-                requestToken = new RequestTokenGenerator(Encoding.UTF8.GetBytes(data.ApiKey))
-                    .Extract(requestTokenString, DateTime.UtcNow, TimeSpan.FromMinutes(5));
+                requestToken = requestTokens.Extract(requestTokenString, DateTime.UtcNow, TimeSpan.FromMinutes(5));
             }
             catch (JsonTokenGeneratorException e)
             {
@@ -148,7 +151,7 @@ namespace AlvoNexService
             string body;
             if (path.Length == 4 && path[3] == "approve" && context.Request.HttpMethod == "POST")
             {
-                message["responseToken"] = new ResponseTokenGenerator(Encoding.UTF8.GetBytes(data.ApiKey)).Generate(new ResponseToken
+                message["responseToken"] = responseTokens.Generate(new ResponseToken
                 {
                     Nonce = requestToken.Nonce,
                     Username = requestToken.Username,
