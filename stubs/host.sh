@@ -29,8 +29,8 @@ start() {
     openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/O=AlvoNex host stand-in $(date +%s%N)/CN=localhost" \
       -addext subjectAltName=DNS:localhost \
       -keyout "$run/localhost.key" -out "$run/localhost.crt" 2>/dev/null
-    cert-sync --user "$run/localhost.crt" > /dev/null
   fi
+  cert-sync --user "$run/localhost.crt" > /dev/null
   mono "$bin/AlvoNexService.exe" "$root/stubs/service.json" configure localhost:8444 "${ALVONEX_SECONDARY_API_HOST:-}"
   mono "$bin/AlvoNexService.exe" "$root/stubs/service.json" serve http://localhost:8081/ > "$run/service.log" 2>&1 &
   echo $! > "$run/service.pid"
