@@ -96,7 +96,7 @@ namespace AlvoNex
 
             // Compares the path relative to the application root. The application "/mail" at
             // "/mail/alvonex" yields "/alvonex".
-            if (new Uri(context.Request.Url.AbsoluteUri).AbsolutePath.Substring(context.Request.ApplicationPath.Length).Equals("/alvonex"))
+            if (new Uri(context.Request.Url.AbsoluteUri).AbsolutePath.Substring(context.Request.ApplicationPath.TrimEnd('/').Length).Equals("/alvonex"))
             {
                 // when the TCO iframe issues a POST, attempt to authenticate the user
                 // if the user is challenged by TCWA, but is already authenticated,
@@ -128,6 +128,7 @@ namespace AlvoNex
                 {
                     context.Response.Redirect(context.Request.ApplicationPath);
                     context.Response.End();
+                    return;
                 }
 
                 if (new HttpMethod(context.Request.HttpMethod).Equals(HttpMethod.Post))
@@ -286,7 +287,7 @@ namespace AlvoNex
 
                         // The unauthenticated challenge token travels in the query string. It is
                         // escaped because Base64 contains '+', '/' and '='.
-                        context.Response.Redirect($"{context.Request.ApplicationPath}/alvonex?{SessionQueryParamKey}={Uri.EscapeDataString(sessionTokenString)}");
+                        context.Response.Redirect($"{context.Request.ApplicationPath.TrimEnd('/')}/alvonex?{SessionQueryParamKey}={Uri.EscapeDataString(sessionTokenString)}");
                         context.Response.End();
                     }
                 }
@@ -325,7 +326,7 @@ namespace AlvoNex
         {
             // A new EventLog object is created for each call. It writes to the "AlvoNex" log
             // under the configured source.
-            var eventLog = new EventLog
+            using var eventLog = new EventLog
             {
                 Log = "AlvoNex",
                 Source = Conf.LogSource
@@ -381,7 +382,7 @@ namespace AlvoNex
                         HttpOnly = true,
                         Expires = DateTime.UtcNow.AddMinutes(SessionTokenValidityMins)
                     });
-                    context.Response.Redirect(context.Request.ApplicationPath + "/alvonex");
+                    context.Response.Redirect(context.Request.ApplicationPath.TrimEnd('/') + "/alvonex");
                     context.Response.End();
                 }
             }
@@ -630,11 +631,11 @@ namespace AlvoNex
                         var usernameParts = user.Split('\\');
                         try
                         {
-                            PrincipalContext ctx = new PrincipalContext(ContextType.Domain, usernameParts[0]);
-                            UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(ctx, usernameParts[1]);
+                            using PrincipalContext ctx = new PrincipalContext(ContextType.Domain, usernameParts[0]);
+                            using UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(ctx, usernameParts[1]);
                             foreach (var groupName in challengeGroupsSet)
                             {
-                                GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(ctx, groupName);
+                                using GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(ctx, groupName);
                                 if (groupPrincipal != null)
                                 {
                                     if (userPrincipal.IsMemberOf(groupPrincipal))

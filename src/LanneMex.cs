@@ -102,8 +102,9 @@ namespace AlvoNex
             // method returns false.
             try
             {
-                PrincipalContext pCtx = new PrincipalContext(ContextType.Domain, fragments[0]);
-                return UserPrincipal.FindByIdentity(pCtx, fragments[1]) != null;
+                using PrincipalContext pCtx = new PrincipalContext(ContextType.Domain, fragments[0]);
+                using UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(pCtx, fragments[1]);
+                return userPrincipal != null;
             }
             catch (Exception ee)
             {

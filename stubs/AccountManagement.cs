@@ -13,7 +13,7 @@ namespace System.DirectoryServices.AccountManagement
         Machine, Domain, ApplicationDirectory
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         internal readonly string[][] Entries;
 
@@ -28,9 +28,22 @@ namespace System.DirectoryServices.AccountManagement
                 throw new InvalidOperationException($"The server could not be contacted: {name}");
             }
         }
+
+        // Nothing to release: the stand-in holds no connection.
+        public void Dispose()
+        {
+        }
     }
 
-    public class UserPrincipal
+    public abstract class Principal : IDisposable
+    {
+        // Nothing to release: the stand-in holds no connection.
+        public void Dispose()
+        {
+        }
+    }
+
+    public class UserPrincipal : Principal
     {
         private readonly string[] groups;
 
@@ -52,7 +65,7 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class GroupPrincipal
+    public class GroupPrincipal : Principal
     {
         internal readonly string Name;
 

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the IIS host and the service: nginx (TLS on https://localhost:8443 for /owa and
 # https://localhost:8444 for the service) in front of fastcgi-mono-server4, which runs stubs/owa as
-# the application /owa with the module, and the service stand-in. The run folder is .run/.
+# the application /owa with the module (and once more as the site root's application), and the
+# service stand-in. The run folder is .run/.
 #   host.sh start | stop | test   (test: build, start, run all tests, stop)
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -34,7 +35,7 @@ start() {
   mono "$bin/AlvoNexService.exe" "$root/stubs/service.json" configure localhost:8444 "${ALVONEX_SECONDARY_API_HOST:-}"
   mono "$bin/AlvoNexService.exe" "$root/stubs/service.json" serve http://localhost:8081/ > "$run/service.log" 2>&1 &
   echo $! > "$run/service.pid"
-  fastcgi-mono-server4 /applications=/owa:"$root/stubs/owa" /socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 &
+  fastcgi-mono-server4 /applications=/owa:"$root/stubs/owa",/:"$root/stubs/owa" /socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 &
   echo $! > "$run/fastcgi.pid"
   sed "s|@RUN@|$run|g" "$root/stubs/nginx.conf" > "$run/nginx.conf"
   nginx -e "$run/nginx-error.log" -p "$run" -c "$run/nginx.conf"

@@ -45,6 +45,15 @@ namespace AlvoNex.Tests
         }
 
         [Fact]
+        public async Task AnApplicationAtTheSiteRootShowsTheVerificationPage()
+        {
+            var location = Site.Location(await Site.Get("https://localhost:8443/", "CORP\\alice"));
+
+            Assert.StartsWith("/alvonex?session=", location);
+            Assert.Matches(RequestTokenPattern, await Page("CORP\\alice", "https://localhost:8443" + location));
+        }
+
+        [Fact]
         public async Task BadRepliesGoToTheRootWithoutASession()
         {
             var verificationUrl = await Site.Challenge("CORP\\alice");
