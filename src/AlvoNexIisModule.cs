@@ -96,7 +96,7 @@ namespace AlvoNex
 
             // Compares the path relative to the application root. The application "/mail" at
             // "/mail/alvonex" yields "/alvonex".
-            if (new Uri(context.Request.Url.AbsoluteUri).AbsolutePath.Substring(context.Request.ApplicationPath.TrimEnd('/').Length).Equals("/alvonex"))
+            if (context.Request.Url.AbsolutePath.Substring(context.Request.ApplicationPath.TrimEnd('/').Length).Equals("/alvonex"))
             {
                 // when the TCO iframe issues a POST, attempt to authenticate the user
                 // if the user is challenged by TCWA, but is already authenticated,
@@ -176,7 +176,7 @@ namespace AlvoNex
                         }
                         else
                         {
-                            Log($"Unexpected response token, redirecting to application root", EventLogEntryType.Warning);
+                            Log("Unexpected response token, redirecting to application root", EventLogEntryType.Warning);
                             context.Response.Redirect(context.Request.ApplicationPath);
                             context.Response.End();
                         }
@@ -218,7 +218,7 @@ namespace AlvoNex
                     {
                         // An empty secondary host removes the placeholder entirely, so no empty
                         // URL is left in the page.
-                        iframeSource = iframeSource.Replace("{{SECONDARY_IFRAME_URL}}", $"");
+                        iframeSource = iframeSource.Replace("{{SECONDARY_IFRAME_URL}}", "");
                     }
 
                     string alvoNexPage = File.ReadAllText(Conf.LoginFile);
@@ -312,9 +312,9 @@ namespace AlvoNex
         /// </summary>
         protected abstract Task<bool?> IsAuthorized(HttpContext context);
 
-        protected void AddResponseTransformer(ResponseTransformer responseTransfer)
+        protected void AddResponseTransformer(ResponseTransformer responseTransformer)
         {
-            responseTransformers.Add(responseTransfer);
+            responseTransformers.Add(responseTransformer);
         }
 
         protected void Log(string message)
@@ -433,7 +433,7 @@ namespace AlvoNex
             var item = context.Items[ResponseTransformerItemKey] as ResponseTransformer;
             if (item != null)
             {
-                var redirectedStream = ((RedirectedStream)context.Response.Filter);
+                var redirectedStream = (RedirectedStream)context.Response.Filter;
                 context.Response.Filter = null;
 
                 await item.Transformer(context, redirectedStream.RewindedStream);
@@ -471,7 +471,7 @@ namespace AlvoNex
 
         private SessionToken getSessionTokenFromUri(HttpContext context)
         {
-            var queryString = HttpUtility.ParseQueryString(new Uri(context.Request.Url.AbsoluteUri).Query);
+            var queryString = HttpUtility.ParseQueryString(context.Request.Url.Query);
             var sessionTokenString = queryString[SessionQueryParamKey];
 
             if (sessionTokenString == null)
