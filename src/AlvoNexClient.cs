@@ -29,7 +29,7 @@ namespace AlvoNex
             this.apiKey = apiKey;
             // A 10000 ms timeout gives one retry window of about twice the quoted 5 second failure
             // time.
-            this.httpClient = new HttpClient(new System.Net.Http.WinHttpHandler())
+            this.httpClient = new HttpClient(new WinHttpHandler())
             {
                 Timeout = TimeSpan.FromMilliseconds(HttpTimeoutMillis),
                 BaseAddress = new Uri(string.Format("https://{0}/", host))
@@ -37,7 +37,7 @@ namespace AlvoNex
 
             // The header is sent as: Authorization: AlvoNex key="<apiKey>".
             string value = string.Format("key=\"{0}\"", apiKey);
-            this.httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("AlvoNex", value);
+            this.httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("AlvoNex", value);
 
             this.httpClient.DefaultRequestHeaders.Accept.Clear();
             this.httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(DefaultContentType));
