@@ -16,7 +16,8 @@ namespace AlvoNex.Tests
     /// </summary>
     static class Site
     {
-        public const string Owa = "https://localhost:8443/owa";
+        public const string SiteUrl = "https://localhost:8443";
+        public const string Owa = SiteUrl + "/owa";
         public const string ApiHost = "localhost:8444";
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         public static readonly JObject Service = JObject.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "service.json")));
@@ -57,7 +58,7 @@ namespace AlvoNex.Tests
         public static async Task<string> Challenge(string user, string page = "/")
         {
             var location = Location(await Get(Owa + page, user));
-            return location != null && location.StartsWith("/owa/alvonex?session=") ? "https://localhost:8443" + location : null;
+            return location != null && location.StartsWith("/owa/alvonex?session=") ? SiteUrl + location : null;
         }
 
         /// <summary>The module's event log, as Mono writes it under MONO_EVENTLOG_TYPE.</summary>

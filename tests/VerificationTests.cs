@@ -47,10 +47,10 @@ namespace AlvoNex.Tests
         [Fact]
         public async Task AnApplicationAtTheSiteRootShowsTheVerificationPage()
         {
-            var location = Site.Location(await Site.Get("https://localhost:8443/", "CORP\\alice"));
+            var location = Site.Location(await Site.Get(Site.SiteUrl + "/", "CORP\\alice"));
 
             Assert.StartsWith("/alvonex?session=", location);
-            Assert.Matches(RequestTokenPattern, await Page("CORP\\alice", "https://localhost:8443" + location));
+            Assert.Matches(RequestTokenPattern, await Page("CORP\\alice", Site.SiteUrl + location));
         }
 
         [Fact]
