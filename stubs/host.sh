@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Stand-in for the IIS host and the service: nginx (TLS on https://localhost:8443 for /owa and
+# Stand-in for the IIS host and the service: nginx (TLS on https://localhost:8443 for the site and
 # https://localhost:8444 for the service) in front of fastcgi-mono-server4, which runs stubs/owa as
 # the application /owa with the module (and once more as the site root's application), and the
 # service stand-in. The run folder is .run/.
