@@ -41,7 +41,7 @@ start() {
   nginx -e "$run/nginx-error.log" -p "$run" -c "$run/nginx.conf"
   for _ in $(seq 60); do
     [ "$(curl -sk -o /dev/null -w '%{http_code}' https://localhost:8444/)" = 404 ] &&
-      curl -sfk -o /dev/null https://localhost:8443/owa/ && return 0
+      curl -sfk -o /dev/null https://localhost:8443/owa/ && curl -sfk -o /dev/null https://localhost:8443/ && return 0
     sleep 1
   done
   echo "the site did not start; see $run" >&2
